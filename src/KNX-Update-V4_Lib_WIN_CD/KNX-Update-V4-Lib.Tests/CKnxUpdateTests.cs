@@ -83,7 +83,7 @@ namespace NKnxUpdateV4Lib.Tests
         }
 
         [Fact]
-        public async Task UpdateInstallsTheFileAndReadsTheNewVersion()
+        public async Task UpdateInstallsOnlyFittingFilesUntilCancelled()
         {
             using CStandInGateway cGateway = new CStandInGateway(cfnLine(), 0);
             CBus cBus = await xfnOpenManual(cGateway);
@@ -96,19 +96,10 @@ namespace NKnxUpdateV4Lib.Tests
             Assert.Equal(100, aProgress.Last().muProgress);
             Assert.Equal(CUpdateFile.zfnGetFirmwareVersionFromUpdateFileName(zUpdateFile), zVersion);
             Assert.False(cFile.bfnUpdateRequiresFactoryReset());
-            await cBus.xfnDispose();
-        }
 
-        [Fact]
-        public async Task UpdateRefusesAnotherOrderNumberAndStopsOnCancel()
-        {
-            using CStandInGateway cGateway = new CStandInGateway(cfnLine(), 0);
-            CBus cBus = await xfnOpenManual(cGateway);
-            CUpdateFile cFile = new CUpdateFile(zUpdateFile);
             Assert.False(await CUpdate.bfnUpdateIsCompatibleWithDevice(await xfnReadDevice(cBus, "1.1.9"), cFile));
-
-            CDevice cDevice = await xfnReadDevice(cBus, "1.1.1");
-            Exception cException = await Assert.ThrowsAsync<Exception>(() => new CUpdate().xfnUpdateDevice(cBus, cDevice, "1.1.1", cFile, 0, 50, new CSyncProgress<CProgress>(_ => { }), new CancellationToken(true)));
+            CDevice cOther = await xfnReadDevice(cBus, "1.1.1");
+            Exception cException = await Assert.ThrowsAsync<Exception>(() => new CUpdate().xfnUpdateDevice(cBus, cOther, "1.1.1", cFile, 0, 50, new CSyncProgress<CProgress>(_ => { }), new CancellationToken(true)));
             Assert.Equal("Cancel", cException.Message);
             Assert.Equal("2.0.0", (await xfnReadDevice(cBus, "1.1.1")).mzFirmwareVersion);
             await cBus.xfnDispose();

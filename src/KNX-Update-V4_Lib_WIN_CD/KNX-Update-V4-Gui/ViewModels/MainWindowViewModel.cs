@@ -40,6 +40,52 @@ namespace NKnxUpdateV4Gui.ViewModels
         public CSecureSettings mSecureSettings;
 
         private CancellationTokenSource mCancellationTokenSource;
+
+        public MainWindowViewModel()
+        {
+            mDispatcher = Dispatcher.CurrentDispatcher;
+            cResources = Brand.ResourceManager;
+            mUpdate = new CUpdate();
+            mCancellationTokenSource = new CancellationTokenSource();
+
+            mDevicesViewSource = new CollectionViewSource() { Source = mDevices };
+            mDeviceFilter = vfnDeviceFilter;
+            mDevicesViewSource.Filter += mDeviceFilter;
+            mDevicesView = mDevicesViewSource.View;
+
+            mInfoCommand = new RelayCommand(vfnInfo);
+            mOpenManualCommand = new RelayCommand(vfnOpenManual);
+            mOpenChangelogCommand = new RelayCommand(async () => await xfnOpenChangelog());
+            mShowDeviceInfoCommand = new RelayCommand(vfnShowDeviceInfo, () => mDevice?.mDevice is not null);
+
+            mRefreshInterfacesCommand = new RelayCommand(async () => await xfnRefreshInterfaces(), () => bfnIdle() && !mbBusIsConnected);
+            mConnectBusCommand = new RelayCommand(async () => await xfnConnectBus(), () => bfnIdle() && !mbBusIsConnected && mInterface is not null);
+            mDisconnectBusCommand = new RelayCommand(async () => await xfnDisconnectBus(), () => mbBusIsConnected && !mbDisconnectBusRunning);
+            mSelectKeyringFileCommand = new RelayCommand(async () => await xfnSelectKeyringFile(), () => bfnIdle() && !mbBusIsConnected);
+            mResetKeyringFileCommand = new RelayCommand(vfnResetKeyringFile, () => bfnIdle() && !mbBusIsConnected);
+
+            mCheckDeviceConnectionCommand = new RelayCommand(async () => await xfnCheckDeviceConnection(), bfnConnectedIdle);
+            mRefreshDevicesCommand = new RelayCommand(async () => await xfnRefreshDevices(), () => bfnConnectedIdle() && mDevices.Any());
+            mUpdateDevicesCommand = new RelayCommand(async () => await xfnUpdateDevices(), bfnConnectedIdle);
+            mShowManualUpdatePopupCommand = new RelayCommand(async () => await xfnShowManualUpdatePopup(), bfnConnectedIdle);
+            mManualUpdateCommand = new RelayCommand(async () => await xfnUpdateDevice(mDevice!.mzAddress), () => bfnConnectedIdle() && mDevice is not null);
+            mCancelUpdateCommand = new RelayCommand(async () => await xfnCancelUpdate(), () => mbIsBusyCheckingDevice || mbIsBusyUpdatingDevices);
+
+            mDeleteDeviceCommand = new RelayCommand(vfnDeleteDevice, () => bfnIdle() && mDevice is not null);
+            mDeleteDevicesCommand = new RelayCommand(vfnDeleteDevices, bfnIdle);
+            mDeleteAllDevicesCommand = new RelayCommand(vfnDeleteAllDevices, bfnIdle);
+            mDeleteDisabledDevicesCommand = new RelayCommand(vfnDeletaDisabledDevices, bfnIdle);
+        }
+
+        private bool bfnIdle()
+        {
+            return !mbConnectBusRunning && !mbDisconnectBusRunning && !mbIsRefreshingInterfaces && !mbIsBusyCheckingDevice && !mbIsBusyUpdatingDevices;
+        }
+
+        private bool bfnConnectedIdle()
+        {
+            return mbBusIsConnected && bfnIdle();
+        }
         public String mzVersion
         {
             get => FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
@@ -709,7 +755,7 @@ namespace NKnxUpdateV4Gui.ViewModels
                 else if (mInterface!.mInterface is CManualInterface cManualInterface)
                 {
                     mLogger.Debug("Verbinde " + cManualInterface.mzName);
-                    mBus = await CBus.xfnOpenBusKnxIp(cManualInterface, null);
+                    mBus = await CBus.xfnOpenBusKnxIp(cManualInterface, mSecureSettings);
 
                     mInterface.mzDevicePhysicalAddress = mBus.mcMedium.zDeviceAddress;
                     mInterface.mDevice.maPhysicalAddress = mBus.mcMedium.cDeviceAddress.zToArray();
@@ -741,6 +787,7 @@ namespace NKnxUpdateV4Gui.ViewModels
                 }
 
                 mbBusIsConnected = true;
+                maInterfaceTunnel = mBus.maTunnelAddresses;
 
                 mLogger.Info("Busverbindung hergestellt");
             }

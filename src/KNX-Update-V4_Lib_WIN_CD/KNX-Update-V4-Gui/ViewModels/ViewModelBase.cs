@@ -1,0 +1,8 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace NKnxUpdateV4Gui.ViewModels
+{
+    public class ViewModelBase : ObservableObject
+    {
+    }
+}

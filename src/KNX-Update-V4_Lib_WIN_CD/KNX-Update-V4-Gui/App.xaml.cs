@@ -3,6 +3,7 @@ using log4net.Config;
 using log4net.Layout;
 using NKnxUpdateV4Gui.Properties;
 using NKnxUpdateV4Gui.Views;
+using System;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -15,6 +16,7 @@ namespace NKnxUpdateV4Gui
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            Environment.CurrentDirectory = AppContext.BaseDirectory;
 
             // Log in den Temp-Ordner
             FileAppender cAppender = new FileAppender() { File = Path.Combine(Path.GetTempPath(), "KNX-Update-V4.log"), Layout = new PatternLayout("%date %-5level %logger - %message%newline") };

@@ -60,6 +60,7 @@ namespace NKnxUpdateV4Lib.Tests
             cGateway.Dispose();
             await cChanged.Task.WaitAsync(TimeSpan.FromSeconds(5));
             Assert.Equal("Closed", cBus.mzConnectionState);
+            Assert.Equal("IP-Interface invalid or not responding", (await Assert.ThrowsAsync<Exception>(() => xfnOpenManual(cGateway))).Message);
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace NKnxUpdateV4Lib
             try
             {
                 // Die Beschreibung nennt Secure-Unterstützung und Tunneladressen
-                byte[] aDescription = await cMedium.xfnExchange(afnFrame(0x0203, afnHpai()), 0x0204) ?? throw new Exception("CouldNotReadTunnelAddresses");
+                byte[] aDescription = await cMedium.xfnExchange(afnFrame(0x0203, afnHpai()), 0x0204) ?? throw new Exception("IP-Interface invalid or not responding");
                 (CIpInterface cInfo, IPAddress _, List<String> aTunnels) = tfnParseDibs(aDescription, 6);
                 if (aTunnels.Count == 0)
                 {
@@ -144,7 +144,18 @@ namespace NKnxUpdateV4Lib
             {
                 while (true)
                 {
-                    byte[] aFrame = (await mcUdp.ReceiveAsync(mcStop.Token)).Buffer;
+                    byte[] aFrame;
+                    try
+                    {
+                        aFrame = (await mcUdp.ReceiveAsync(mcStop.Token)).Buffer;
+                    }
+                    catch (SocketException cException)
+                    {
+                        // z. B. ICMP "Port nicht erreichbar" auf eine frühere Sendung
+                        mLogger.Debug("Empfangsfehler: " + cException.Message);
+                        continue;
+                    }
+
                     if (maSessionKey is not null && ufnService(aFrame) == 0x0950)
                     {
                         aFrame = CKnxSecure.afnUnwrap(maSessionKey, aFrame) ?? aFrame;
@@ -174,7 +185,7 @@ namespace NKnxUpdateV4Lib
                     }
                 }
             }
-            catch (Exception cException) when (cException is OperationCanceledException || cException is ObjectDisposedException || cException is SocketException)
+            catch (Exception cException) when (cException is OperationCanceledException || cException is ObjectDisposedException)
             {
                 mLogger.Debug("Empfang beendet: " + cException.Message);
             }

@@ -59,7 +59,7 @@ namespace NKnxUpdateV4Gui.ViewModels
             mShowDeviceInfoCommand = new RelayCommand(vfnShowDeviceInfo, () => mDevice?.mDevice is not null);
 
             mRefreshInterfacesCommand = new RelayCommand(async () => await xfnRefreshInterfaces(), () => bfnIdle() && !mbBusIsConnected);
-            mConnectBusCommand = new RelayCommand(async () => await xfnConnectBus(), () => bfnIdle() && !mbBusIsConnected && mInterface is not null);
+            mConnectBusCommand = new RelayCommand(async () => await xfnConnectBus(), () => bfnIdle() && !mbBusIsConnected);
             mDisconnectBusCommand = new RelayCommand(async () => await xfnDisconnectBus(), () => mbBusIsConnected && !mbDisconnectBusRunning);
             mSelectKeyringFileCommand = new RelayCommand(async () => await xfnSelectKeyringFile(), () => bfnIdle() && !mbBusIsConnected);
             mResetKeyringFileCommand = new RelayCommand(vfnResetKeyringFile, () => bfnIdle() && !mbBusIsConnected);

@@ -263,11 +263,13 @@ namespace NKnxUpdateV4Gui.ViewModels
 
                 Task<CDevice> cConnectTask = mBus!.xfnOpenConnectionless(cDeviceModel.mzAddress, cancellationToken);
 
-                if (!cConnectTask.Wait(5000))
+                if (await Task.WhenAny(cConnectTask, Task.Delay(5000)) != cConnectTask)
                 {
                     mLogger.Warn(cDeviceModel.mzAddress + " antwortet nicht (timeout)");
                     return;
                 }
+
+                await cConnectTask;
 
                 if (mDevices.Any(d => d.mzAddress == cDeviceModel.mzAddress))
                 {
@@ -376,7 +378,7 @@ namespace NKnxUpdateV4Gui.ViewModels
                 // Firmwareversionen vergleichen
                 if (zFirmwareStrBeforeUpdate == zFirmwareStrAfterUpdate)
                 {
-                    Thread.Sleep(6000);
+                    await Task.Delay(6000);
 
                     // Reconnect mit Timeout
                     await Task.Run(async () => await xfnConnectDevice(cDeviceViewModel, cCancellationToken));
@@ -1098,7 +1100,7 @@ namespace NKnxUpdateV4Gui.ViewModels
                     }
                     catch (Exception cException) when (cException.Message == "Cancel" || cException.Message == "A task was canceled.")
                     {
-                        foreach (DeviceViewModel device in mDevices.Where(d => d.mbIsSelected))
+                        foreach (DeviceViewModel device in mDevices.Where(d => d.mbIsSelected && d.mzUpdateStatus == MyResources.DeviceStatusWaiting))
                         {
                             device.mzUpdateStatus = MyResources.DeviceStatusCancelled;
                             device.mForeground = Colors.Orange.ToString();

@@ -74,7 +74,7 @@ namespace NKnxUpdateV4Gui.ViewModels
             mDeleteDeviceCommand = new RelayCommand(vfnDeleteDevice, () => bfnIdle() && mDevice is not null);
             mDeleteDevicesCommand = new RelayCommand(vfnDeleteDevices, bfnIdle);
             mDeleteAllDevicesCommand = new RelayCommand(vfnDeleteAllDevices, bfnIdle);
-            mDeleteDisabledDevicesCommand = new RelayCommand(vfnDeletaDisabledDevices, bfnIdle);
+            mDeleteDisabledDevicesCommand = new RelayCommand(vfnDeleteDisabledDevices, bfnIdle);
         }
 
         private bool bfnIdle()
@@ -370,13 +370,13 @@ namespace NKnxUpdateV4Gui.ViewModels
                 mzStatus = "Update " + cDeviceViewModel.mzAddress + " ..";
                 cDeviceViewModel.mzUpdateStatus = MyResources.DeviceStatusRunning;
                 cDeviceViewModel.mForeground = Colors.Olive.ToString();
-                var zFirmwareStrBeforeUpdate = await Task.Run(async () => await mUpdate.xfnUpdateDevice(mBus!, cDeviceViewModel.mDevice!, cDeviceViewModel.mzAddress, cDeviceViewModel.mUpdateFile, uApduLength, uRetries, new Progress<CProgress>(i => vfnUpdateProgress(i)), cCancellationToken));
-                mLogger.Info("Firmware " + zFirmwareStrBeforeUpdate + " läuft jetzt auf dem Gerät " + cDeviceViewModel.mzAddress);
+                var zFirmwareVersionOnDevice = await Task.Run(async () => await mUpdate.xfnUpdateDevice(mBus!, cDeviceViewModel.mDevice!, cDeviceViewModel.mzAddress, cDeviceViewModel.mUpdateFile, uApduLength, uRetries, new Progress<CProgress>(i => vfnUpdateProgress(i)), cCancellationToken));
+                mLogger.Info("Firmware " + zFirmwareVersionOnDevice + " läuft jetzt auf dem Gerät " + cDeviceViewModel.mzAddress);
 
-                String zFirmwareStrAfterUpdate = CUpdateFile.zfnGetFirmwareVersionFromUpdateFileName(cDeviceViewModel.mzUpdateFilePath);
+                String zFirmwareVersionOfUpdateFile = CUpdateFile.zfnGetFirmwareVersionFromUpdateFileName(cDeviceViewModel.mzUpdateFilePath);
 
                 // Firmwareversionen vergleichen
-                if (zFirmwareStrBeforeUpdate == zFirmwareStrAfterUpdate)
+                if (zFirmwareVersionOnDevice == zFirmwareVersionOfUpdateFile)
                 {
                     await Task.Delay(6000);
 
@@ -961,13 +961,13 @@ namespace NKnxUpdateV4Gui.ViewModels
                 mDispatcher.Invoke(CommandManager.InvalidateRequerySuggested);
             }
         }
-        private async Task xfnScanLine(String mzDeviceAddressStart, String mzDeviceAddressEnd, CancellationToken cancellationToken)
+        private async Task xfnScanLine(String zAddressStart, String zAddressEnd, CancellationToken cancellationToken)
         {
             try
             {
                 mDispatcher.Invoke(CommandManager.InvalidateRequerySuggested);
 
-                if (Path.GetFileNameWithoutExtension(mzDeviceAddressStart) != Path.GetFileNameWithoutExtension(mzDeviceAddressEnd))
+                if (Path.GetFileNameWithoutExtension(zAddressStart) != Path.GetFileNameWithoutExtension(zAddressEnd))
                 {
                     mbIsBadInput = true;
                     return;
@@ -975,11 +975,11 @@ namespace NKnxUpdateV4Gui.ViewModels
 
                 mDispatcher.Invoke(CommandManager.InvalidateRequerySuggested);
 
-                CNetwork zNetwork = await mBus!.xfnGetNetwork();
+                CNetwork cNetwork = await mBus!.xfnGetNetwork();
 
-                string line = Path.GetFileNameWithoutExtension(mzDeviceAddressStart); 
-                int endAddr = Int32.Parse(mzDeviceAddressEnd.Split(".")[2]);
-                int startAddr = Int32.Parse(mzDeviceAddressStart.Split(".")[2]);
+                string line = Path.GetFileNameWithoutExtension(zAddressStart); 
+                int endAddr = Int32.Parse(zAddressEnd.Split(".")[2]);
+                int startAddr = Int32.Parse(zAddressStart.Split(".")[2]);
                 foreach (DeviceViewModel device in mDevices.Reverse()) // Reverse to prevent error while removing item
                 {
                     if (Path.GetFileNameWithoutExtension(device.mzAddress) == line)
@@ -997,9 +997,9 @@ namespace NKnxUpdateV4Gui.ViewModels
 
                 uint uDeviceCounter = 0;
 
-                mLogger.Info("Scan von Linie " + mScanLine + " Adressen " + mzDeviceAddressStart + "-" + mzDeviceAddressEnd + " gestartet");
+                mLogger.Info("Scan von Linie " + mScanLine + " Adressen " + zAddressStart + "-" + zAddressEnd + " gestartet");
                 List<DeviceViewModel> devices = new List<DeviceViewModel>();
-                await foreach (String zIndividualAddress in zNetwork.xfnScanIndividualAddressRange(mzDeviceAddressStart, mzDeviceAddressEnd, new Progress<Int32>(i => vfnReportLineScanProgress(i)), cancellationToken))
+                await foreach (String zIndividualAddress in cNetwork.xfnScanIndividualAddressRange(zAddressStart, zAddressEnd, new Progress<Int32>(i => vfnReportLineScanProgress(i)), cancellationToken))
                 {
                     DeviceViewModel cDeviceModel = new DeviceViewModel(zIndividualAddress);
                     devices.Add(cDeviceModel);
@@ -1195,7 +1195,7 @@ namespace NKnxUpdateV4Gui.ViewModels
         }
 
         public CommunityToolkit.Mvvm.Input.RelayCommand mDeleteDisabledDevicesCommand { get; }
-        private void vfnDeletaDisabledDevices()
+        private void vfnDeleteDisabledDevices()
         {
             foreach (DeviceViewModel device in mDevices.Where(d => !d.mbIsEnabled).Reverse()) // Reverse to prevent error while removing item
             {

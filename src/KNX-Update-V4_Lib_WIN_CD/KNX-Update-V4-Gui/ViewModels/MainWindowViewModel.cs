@@ -682,14 +682,14 @@ namespace NKnxUpdateV4Gui.ViewModels
                     if (mzKeyringFile != MyResources.NoKeyringFile)
                     {
                         mLogger.Debug("Bus Verbindung wird secure hergestellt mit keyring file " + mzKeyringFile);
-                        mLogger.Info("Verbinde mit " + (IPROTOCOLTYPE)cIpInterface.meProtocolType + " KNXnet/IP " + ((IPROTOCOLTYPE)cIpInterface.meProtocolType == IPROTOCOLTYPE.IPROUTING_UDP ? cIpInterface.mcIpAddress : cIpInterface.mcGatewayEndpoint.Address + ":" + cIpInterface.mcGatewayEndpoint.Port)  + " Secure Connection");
+                        mLogger.Info("Verbinde mit " + cIpInterface.meProtocolType + " KNXnet/IP " + (cIpInterface.meProtocolType == IPROTOCOLTYPE.IPROUTING_UDP ? cIpInterface.mcIpAddress : cIpInterface.mcGatewayEndpoint.Address + ":" + cIpInterface.mcGatewayEndpoint.Port)  + " Secure Connection");
 
                         cSecureSettings = mSecureSettings;
                     }
                     else
                     {
                         mLogger.Debug("Bus Verbindung wird normal hergestellt");
-                        mLogger.Info("Verbinde mit " + (IPROTOCOLTYPE)cIpInterface.meProtocolType + " KNXnet/IP " + ((IPROTOCOLTYPE)cIpInterface.meProtocolType == IPROTOCOLTYPE.IPROUTING_UDP ? cIpInterface.mcIpAddress : cIpInterface.mcGatewayEndpoint.Address + ":" + cIpInterface.mcGatewayEndpoint.Port));
+                        mLogger.Info("Verbinde mit " + cIpInterface.meProtocolType + " KNXnet/IP " + (cIpInterface.meProtocolType == IPROTOCOLTYPE.IPROUTING_UDP ? cIpInterface.mcIpAddress : cIpInterface.mcGatewayEndpoint.Address + ":" + cIpInterface.mcGatewayEndpoint.Port));
                     }
 
                     mInterface.mzDeviceAddress = cIpInterface.mcIpAddress.ToString();
@@ -772,10 +772,9 @@ namespace NKnxUpdateV4Gui.ViewModels
                 }
 
 
-                DeviceViewModel? addedDevice = null;
                 if (mInterface.mInterface is not CManualInterface)
                 {
-                    mDevices.Add(addedDevice = new DeviceViewModel(mInterface!.mzDevicePhysicalAddress!));
+                    mDevices.Add(new DeviceViewModel(mInterface!.mzDevicePhysicalAddress!));
                     if (mBus.mcMedium is not CKnxMediaWiredUsb)
                     {
                         mDevices[0].mbIsEnabled = false;
@@ -818,9 +817,7 @@ namespace NKnxUpdateV4Gui.ViewModels
                 PasswordDialog passwordDialog = new();
                 passwordDialog.Owner = Application.Current.MainWindow;
 
-                bool? result = passwordDialog.ShowDialog();
-
-                if (result == true)
+                if (passwordDialog.ShowDialog() == true)
                 {
                     mSecureSettings = new CSecureSettings(passwordDialog.Password);
                     await xfnConnectBus();

@@ -1361,7 +1361,7 @@ namespace NKnxUpdateV4Gui.ViewModels
             set => SetProperty(ref _mzApduLength, value);
         }
 
-        private String? _mzRetries = "50";
+        private String? _mzRetries = uDefaultRetriesForUpdate.ToString();
         public String? mzRetries
         {
             get => _mzRetries;
